@@ -65,7 +65,7 @@ namespace GTrends
         /// <summary>
         /// Relative path, so it resolves against the process working directory.
         /// </summary>
-        private string errorLogFile = @"results\errorLog.txt";
+        private string errorLogFile = @"Results\errorLog.txt";
         private Google g = new Google();
 
         #endregion

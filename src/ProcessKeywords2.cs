@@ -51,7 +51,7 @@ namespace GTrends
         /// </summary>
         private string baselineSearchTerm = "male+yeast+infection";
 
-        private string errorLogFile = @"results\errorLog.txt";
+        private string errorLogFile = @"Results\errorLog.txt";
         private Google g = new Google();
 
         #endregion
@@ -299,7 +299,7 @@ namespace GTrends
         }
 
         /// <summary>
-        /// Appends to results\errorLog.txt relative to the working directory. It throws if that
+        /// Appends to Results\errorLog.txt relative to the working directory. It throws if that
         /// folder is missing.
         /// </summary>
         private void logError(string msg)
