@@ -29,10 +29,11 @@ def trends_page(query, searches):
     lines = read_lines(searches)
     counts = [lines.count(t.lower()) for t in terms]
     body = ["<html><head><title>Google Trends</title></head><body>"]
-    if max(counts) > 0:
+    top = max(counts)
+    if top > 0:
         body.append("<b>English</b>")
         for term, count in zip(terms, counts):
-            width = int(count * 100.0 / max(counts) + 0.5)
+            width = int(count * 100.0 / top + 0.5)
             body.append("<td>%s</td>" % html.escape(term))
             body.append("<td><table class=bar width=%d height=10><tr><td></td></tr></table></td>" % width)
     return body + ["</body></html>"]
@@ -54,12 +55,13 @@ class Handler(BaseHTTPRequestHandler):
         self.server.requests += 1
         url = urlsplit(self.path)
         query = parse_qs(url.query).get("q", [""])[0]
-        if self.server.limit is not None and self.server.requests > self.server.limit:
+        args = self.server.args
+        if args.limit is not None and self.server.requests > args.limit:
             body = ["<html><head>", "<title>403 Forbidden</title>", "</head><body>Forbidden</body></html>"]
         elif url.path == "/trends":
-            body = trends_page(query, self.server.searches)
+            body = trends_page(query, args.searches)
         elif url.path == "/custom":
-            body = search_page(query, self.server.pages)
+            body = search_page(query, args.pages)
         else:
             self.send_error(404)
             return
@@ -80,9 +82,7 @@ def main():
     args = parser.parse_args()
     server = HTTPServer(("127.0.0.1", args.port), Handler)
     server.requests = 0
-    server.limit = args.limit
-    server.searches = args.searches
-    server.pages = args.pages
+    server.args = args
     server.serve_forever()
 
 
