@@ -80,10 +80,11 @@ namespace GTrends
             long pageCount = 0;
             string searchUrl = getGoogleSearchUrl(kw);
 
+            HttpWebResponse response = null;
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(searchUrl);
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
 
                 HttpStatusCode status = response.StatusCode;
                 if (status == HttpStatusCode.OK)
@@ -147,13 +148,15 @@ namespace GTrends
                 {
                     logError("HttpStatusCode = " + status);
                 }
-
-                // This line is reached only when no exception was thrown earlier in the block.
-                response.Close();
             }
             catch (Exception ex)
             {
                 logError(ex);
+            }
+            finally
+            {
+                if (response != null)
+                    response.Close();
             }
 
 
@@ -194,10 +197,11 @@ namespace GTrends
 
             string searchUrl = getGoogleTrendsUrl(kw);
 
+            HttpWebResponse response = null;
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(searchUrl);
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
 
                 HttpStatusCode status = response.StatusCode;
                 if (status == HttpStatusCode.OK)
@@ -245,11 +249,15 @@ namespace GTrends
                         line = sr.ReadLine();
                     }
                 }
-                response.Close();
             }
             catch (Exception ex)
             {
                 logError(ex);
+            }
+            finally
+            {
+                if (response != null)
+                    response.Close();
             }
 
             // after we have the data we need we should calculate the rough number of daily searches for this term

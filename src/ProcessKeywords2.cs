@@ -65,10 +65,11 @@ namespace GTrends
             long pageCount = 0;
             string searchUrl = getGoogleSearchUrl(kw);
 
+            HttpWebResponse response = null;
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(searchUrl);
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
 
                 HttpStatusCode status = response.StatusCode;
                 if (status == HttpStatusCode.OK)
@@ -122,12 +123,15 @@ namespace GTrends
                     string msg = "Keyword = \"" + kw + "\" Redirected - Search URL = " + searchUrl;
                     logError(msg);
                 }
-
-                response.Close();
             }
             catch (Exception ex)
             {
                 logError(ex);
+            }
+            finally
+            {
+                if (response != null)
+                    response.Close();
             }
 
 
@@ -160,10 +164,11 @@ namespace GTrends
 
             string searchUrl = getGoogleTrendsUrl(kw);
 
+            HttpWebResponse response = null;
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(searchUrl);
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+                response = (HttpWebResponse)request.GetResponse();
 
                 HttpStatusCode status = response.StatusCode;
                 if (status == HttpStatusCode.OK)
@@ -206,11 +211,15 @@ namespace GTrends
                         line = sr.ReadLine();
                     }
                 }
-                response.Close();
             }
             catch (Exception ex)
             {
                 logError(ex);
+            }
+            finally
+            {
+                if (response != null)
+                    response.Close();
             }
 
             // after we have the data we need we should calculate the rough number of daily searches for this term

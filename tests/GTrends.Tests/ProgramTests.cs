@@ -67,6 +67,32 @@ namespace GTrends.Tests
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
         }
 
+        /// <summary>
+        /// Answers every request, trends or search, with the same page, in place of the stand-in.
+        /// The thread ends with the test process.
+        /// </summary>
+        private static void answerEveryRequestWith(string page)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Thread server = new Thread(delegate ()
+            {
+                while (true)
+                {
+                    using (TcpClient client = listener.AcceptTcpClient())
+                    {
+                        StreamReader request = new StreamReader(client.GetStream());
+                        while (!string.IsNullOrEmpty(request.ReadLine())) { }
+                        byte[] answer = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: " + page.Length + "\r\n\r\n" + page);
+                        client.GetStream().Write(answer, 0, answer.Length);
+                    }
+                }
+            });
+            server.IsBackground = true;
+            server.Start();
+            WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+        }
+
         private static string repeat(string line, int times)
         {
             return new StringBuilder().Insert(0, line + "\n", times).ToString();
@@ -116,6 +142,21 @@ namespace GTrends.Tests
             Assert.Equal(new string[] { "yeast pills" }, resultsFile("errors.txt"));
             Assert.Empty(resultsFile("results.txt"));
             Assert.Contains("Keyword = \"yeast pills\" Redirected", File.ReadAllText(Path.Combine("Results", "errorLog.txt")));
+        }
+
+        [Fact]
+        public void UnreadableBarWidthLeavesLaterLookupsAnswered()
+        {
+            answerEveryRequestWith("<b>English</b>\n<table class=bar width=50% height=10>\nResults <b>1</b> - <b>3</b> of <b>3</b> for\n");
+            File.WriteAllLines("kw.txt", new string[] { "a", "b" });
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+
+            Assert.Equal(0, Program.Main(new string[] { "-show", "kw.txt" }));
+            Assert.Equal(0, Program.Main(new string[] { "demo", "kw.txt" }));
+
+            Assert.StartsWith("a|-1|3\nb|-1|3\n", output.ToString().Replace("\r", ""));
+            Assert.Equal(new string[] { "a|0|0|-1|3", "b|0|0|-1|3" }, resultsFile("results.txt"));
         }
 
         [Fact]
