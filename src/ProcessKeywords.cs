@@ -72,7 +72,7 @@ namespace GTrends
 
         /// <summary>
         /// Returns the total result count for the quoted keyword. It returns 0 when no result line
-        /// is found or the request fails, and -999 when a 403 Forbidden page comes back.
+        /// is found, and -999 when the request fails or a 403 Forbidden page comes back.
         /// saveResults uses -999 to send the keyword to errors.txt instead of results.txt.
         /// </summary>
         private long getGoogleCompetingWebPageCount(string kw)
@@ -152,6 +152,7 @@ namespace GTrends
             catch (Exception ex)
             {
                 logError(ex);
+                pageCount = -999;
             }
             finally
             {

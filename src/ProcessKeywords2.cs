@@ -18,7 +18,7 @@ namespace GTrends
         public delegate void UpdateProgessCallback();
         /// <summary>
         /// dCount is -1 when no estimate was made. cWebPages is 0 when no count was found and -999
-        /// after a 403 Forbidden page.
+        /// after a failed request or a 403 Forbidden page.
         /// </summary>
         public delegate void KeywordProcessed(string kw, int dCount, long cWebPages);
 
@@ -57,7 +57,7 @@ namespace GTrends
         #endregion
 
         /// <summary>
-        /// Returns the total result count: 0 when none is found or the request fails, and -999 when
+        /// Returns the total result count: 0 when none is found, and -999 when the request fails or
         /// a 403 Forbidden page is seen.
         /// </summary>
         private long getGoogleCompetingWebPageCount(string kw)
@@ -127,6 +127,7 @@ namespace GTrends
             catch (Exception ex)
             {
                 logError(ex);
+                pageCount = -999;
             }
             finally
             {

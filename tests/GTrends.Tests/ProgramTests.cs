@@ -29,11 +29,7 @@ namespace GTrends.Tests
 
         public void Dispose()
         {
-            if (standIn != null)
-            {
-                standIn.Kill();
-                standIn.WaitForExit();
-            }
+            stopStandIn();
             Console.SetOut(oldOut);
             Environment.CurrentDirectory = oldFolder;
             Directory.Delete(folder, true);
@@ -65,6 +61,16 @@ namespace GTrends.Tests
                 }
             }
             WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", port);
+        }
+
+        private void stopStandIn()
+        {
+            if (standIn != null)
+            {
+                standIn.Kill();
+                standIn.WaitForExit();
+                standIn = null;
+            }
         }
 
         /// <summary>
@@ -127,19 +133,24 @@ namespace GTrends.Tests
             Assert.Equal(0, Program.Main(new string[] { "-show", "kw.txt" }));
             File.WriteAllText("searches.txt", "thrush\n");
             Assert.Equal(0, Program.Main(new string[] { "-show", "kw.txt" }));
+            stopStandIn();
+            Assert.Equal(0, Program.Main(new string[] { "-show", "kw.txt" }));
 
-            Assert.Equal("yeast pills|250|2\nyeast pills|-1|2\n", output.ToString().Replace("\r", ""));
+            Assert.Equal("yeast pills|250|2\nyeast pills|-1|2\nyeast pills|-1|-999\n", output.ToString().Replace("\r", ""));
         }
 
         [Fact]
-        public void BlockedKeywordGoesToErrors()
+        public void BlockedOrFailedKeywordGoesToErrors()
         {
             startStandIn(repeat("male yeast infection", 2) + "yeast pills\n", "yeast pills here\n", "--limit 1");
             File.WriteAllLines("kw.txt", new string[] { "yeast pills" });
 
             Assert.Equal(0, Program.Main(new string[] { "demo", "kw.txt" }));
+            stopStandIn();
+            File.WriteAllLines("kw.txt", new string[] { "male yeast" });
+            Assert.Equal(0, Program.Main(new string[] { "demo", "kw.txt" }));
 
-            Assert.Equal(new string[] { "yeast pills" }, resultsFile("errors.txt"));
+            Assert.Equal(new string[] { "yeast pills", "male yeast" }, resultsFile("errors.txt"));
             Assert.Empty(resultsFile("results.txt"));
             Assert.Contains("Keyword = \"yeast pills\" Redirected", File.ReadAllText(Path.Combine("Results", "errorLog.txt")));
         }
