@@ -103,10 +103,10 @@ namespace GTrends
                                 string r = matches[2].ToString();
                                 try
                                 {
-                                    // No culture is given here, so the current culture's group
-                                    // separator decides whether "1,234" parses. On failure, the
-                                    // exception is logged and scanning continues.
-                                    pageCount = Int64.Parse(r, System.Globalization.NumberStyles.AllowThousands);
+                                    // en-US makes ',' the group separator whatever the machine's
+                                    // culture is. On failure, the exception is logged and scanning
+                                    // continues.
+                                    pageCount = Int64.Parse(r, System.Globalization.NumberStyles.AllowThousands, new System.Globalization.CultureInfo("en-us").NumberFormat);
                                     break;
                                 }
                                 catch (Exception ex)

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -19,6 +20,7 @@ namespace GTrends.Tests
         private string oldFolder = Environment.CurrentDirectory;
         private string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
         private TextWriter oldOut = Console.Out;
+        private CultureInfo oldCulture = Thread.CurrentThread.CurrentCulture;
         private Process standIn;
 
         public ProgramTests()
@@ -30,6 +32,7 @@ namespace GTrends.Tests
         public void Dispose()
         {
             stopStandIn();
+            Thread.CurrentThread.CurrentCulture = oldCulture;
             Console.SetOut(oldOut);
             Environment.CurrentDirectory = oldFolder;
             Directory.Delete(folder, true);
@@ -125,10 +128,12 @@ namespace GTrends.Tests
         [Fact]
         public void ShowReportsEachKeywordAndMinusOneWithoutBars()
         {
-            startStandIn(repeat("male yeast infection", 2) + "yeast pills\n", repeat("yeast pills here", 2), "");
+            startStandIn(repeat("male yeast infection", 2) + "yeast pills\n", repeat("yeast pills here", 1200), "");
             File.WriteAllLines("kw.txt", new string[] { "yeast pills" });
             StringWriter output = new StringWriter();
             Console.SetOut(output);
+            // '.' groups thousands here, but the page writes 1,200
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
 
             Assert.Equal(0, Program.Main(new string[] { "-show", "kw.txt" }));
             File.WriteAllText("searches.txt", "thrush\n");
@@ -136,7 +141,7 @@ namespace GTrends.Tests
             stopStandIn();
             Assert.Equal(0, Program.Main(new string[] { "-show", "kw.txt" }));
 
-            Assert.Equal("yeast pills|250|2\nyeast pills|-1|2\nyeast pills|-1|-999\n", output.ToString().Replace("\r", ""));
+            Assert.Equal("yeast pills|250|1200\nyeast pills|-1|1200\nyeast pills|-1|-999\n", output.ToString().Replace("\r", ""));
         }
 
         [Fact]
