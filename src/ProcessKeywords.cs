@@ -285,7 +285,7 @@ namespace GTrends
                 try
                 {
                     // baseline kw is set to an average of 500 daily searches
-                    float daily = searchKW * baseLineDailySearches / baseLineKW;
+                    float daily = (float)searchKW * baseLineDailySearches / baseLineKW;
                     res = Convert.ToInt32(daily);
                 }
                 catch (Exception ex)

@@ -248,7 +248,7 @@ namespace GTrends
                 {
                     // baseline kw is set to an average of 500 daily searches
                     System.Globalization.CultureInfo culture = new System.Globalization.CultureInfo("en-us");
-                    float daily = searchKW * baseLineDailySearches / baseLineKW;
+                    float daily = (float)searchKW * baseLineDailySearches / baseLineKW;
                     res = Convert.ToInt32(daily, culture.NumberFormat);
                 }
                 catch (Exception ex)
