@@ -247,9 +247,8 @@ namespace GTrends
                 try
                 {
                     // baseline kw is set to an average of 500 daily searches
-                    System.Globalization.CultureInfo culture = new System.Globalization.CultureInfo("en-us");
                     float daily = (float)searchKW * baseLineDailySearches / baseLineKW;
-                    res = Convert.ToInt32(daily, culture.NumberFormat);
+                    res = Convert.ToInt32(daily);
                 }
                 catch (Exception ex)
                 {
